@@ -1073,6 +1073,7 @@ namespace AoIVideo.HikvisionMv
 
 
                 usedSnapShot = temHikvisionPorject.usedSnapShot;
+                waitTimer = (ushort)temHikvisionPorject.WaitTimer;
 
                 MyCamera.MVCC_INTVALUE stParam = new MyCamera.MVCC_INTVALUE();
 
@@ -1197,6 +1198,15 @@ namespace AoIVideo.HikvisionMv
 
             //设置数据包大小
             nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("GevSCPSPacketSize", temHikvisionPorject.PacketSize);
+            SetAoiOffset();
+        }
+
+        /// <summary> the AOI is drawn against the current ROI </summary>
+        private void SetAoiOffset()
+        {
+            temHikvisionPorject.OffsetX = temHikvisionPorject.imageSize.X;
+            temHikvisionPorject.OffsetY = temHikvisionPorject.imageSize.Y;
+            temHikvisionPorject.Width = temHikvisionPorject.imageSize.Width;
         }
         private void GetProject()
         {
@@ -1278,6 +1288,7 @@ namespace AoIVideo.HikvisionMv
             //设置数据包大小
             nRet = m_pMyCamera.MV_CC_GetIntValue_NET("GevSCPSPacketSize", ref stParam2);
             temHikvisionPorject.PacketSize = (ushort)stParam2.nCurValue;
+            SetAoiOffset();
         }
 
         //是否是黑白图像
@@ -1718,6 +1729,8 @@ namespace AoIVideo.HikvisionMv
             }
             temHikvisionPorject = hikvisionPorject;
             usedSnapShot = temHikvisionPorject.usedSnapShot;
+            waitTimer = (ushort)temHikvisionPorject.WaitTimer;
+            SetAoiOffset();
             SaveProject();
         }
 
