@@ -1426,6 +1426,13 @@ namespace AoIVideo.HikvisionMv
 
                     IntPtr bmpData = bitmapData.Scan0;
                     int width = imageWidth * 3;
+                    if (rgbImageBuffer == null || rgbImageBuffer.Length != imageBuffer.Length) rgbImageBuffer = new byte[imageBuffer.Length];
+                    for (int i = 0; i + 2 < imageBuffer.Length; i += 3)
+                    {
+                        rgbImageBuffer[i] = imageBuffer[i + 2];
+                        rgbImageBuffer[i + 1] = imageBuffer[i + 1];
+                        rgbImageBuffer[i + 2] = imageBuffer[i];
+                    }
                     if (width == bitmapData.Stride)
                     {
                         Marshal.Copy(rgbImageBuffer, 0, bmpData, bitmapData.Stride * imageHeight);
@@ -1434,7 +1441,7 @@ namespace AoIVideo.HikvisionMv
                     {
                         for (int i = 0; i < temBitmap.Height; i++)
                         {
-                            Marshal.Copy(rgbImageBuffer, i * width, new IntPtr(bmpData.ToInt64() + i * bitmapData.Stride), imageWidth);
+                            Marshal.Copy(rgbImageBuffer, i * width, new IntPtr(bmpData.ToInt64() + i * bitmapData.Stride), width);
                         }
                     }
                     temBitmap.UnlockBits(bitmapData);
@@ -1475,6 +1482,7 @@ namespace AoIVideo.HikvisionMv
 
             }
 
+            snapBitmap = temBitmap;
             if (bsnapBitmap)
             {
                 sourceDatas = ToDatas(temBitmap);
@@ -1886,7 +1894,7 @@ namespace AoIVideo.HikvisionMv
         {
             if (showBitmap != null)
             {
-                snapBitmap = showBitmap;
+                sourceDatas = ToDatas(showBitmap);
                 if (changeShowImageTimer.Enabled) changeShowImageTimer.Enabled = false;
                 changeShowImageTimer.Enabled = true;
             }
