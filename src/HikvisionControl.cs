@@ -593,11 +593,15 @@ namespace AoIVideo.HikvisionMv
         }
         public void Close(object CameraHanlder)
         {
-
+            Close();
         }
 
         public void SetROI(int offsetX, int offsetY, int imageWidth, int imageHeight)
         {
+            if (m_pMyCamera == null) return;
+            HikvisionPorject hikvisionPorject = temHikvisionPorject;
+            hikvisionPorject.imageSize = new Rectangle(offsetX, offsetY, imageWidth, imageHeight);
+            TemCapinfo_SendInfo(hikvisionPorject);
         }
 
         public Size ShowSize
@@ -1793,7 +1797,14 @@ namespace AoIVideo.HikvisionMv
 
         public void SelectVideoDlg()
         {
-
+            List<object> handles;
+            List<string> names;
+            GetAllCamera(out handles, out names);
+            using (frmSelectVideo selectVideo = new frmSelectVideo(names))
+            {
+                selectVideo.SelectHikvision += (sender, name) => Open(name);
+                selectVideo.ShowDialog();
+            }
         }
 
         private bool bInduction = false;
