@@ -1419,7 +1419,7 @@ namespace AoIVideo.HikvisionMv
 
                 if (sizePixeformat == 3)
                 {
-                    if (temBitmap == null || (temBitmap.Width != imageWidth) || (temBitmap.Height != imageHeight))
+                    if (temBitmap == null || (temBitmap.Width != imageWidth) || (temBitmap.Height != imageHeight) || temBitmap.PixelFormat != PixelFormat.Format24bppRgb)
                     {
                         temBitmap = new Bitmap(imageWidth, imageHeight, PixelFormat.Format24bppRgb);
                         bufferBitmaps[indexbufferBitmaps] = temBitmap;
@@ -1453,7 +1453,7 @@ namespace AoIVideo.HikvisionMv
                 else
                 {
 
-                    if (temBitmap == null || (temBitmap.Width != imageWidth) || (temBitmap.Height != imageHeight))
+                    if (temBitmap == null || (temBitmap.Width != imageWidth) || (temBitmap.Height != imageHeight) || temBitmap.PixelFormat != PixelFormat.Format8bppIndexed)
                     {
                         temBitmap = new Bitmap(imageWidth, imageHeight, PixelFormat.Format8bppIndexed);
                         ColorPalette cp = temBitmap.Palette;
