@@ -153,8 +153,8 @@ namespace MvCamCtrl.NET
                 Values["Height"] = (long)SensorHeight;
                 Values["OffsetX"] = 0L;
                 Values["OffsetY"] = 0L;
-                Increments["Width"] = Increments["OffsetX"] = 4;
-                Increments["Height"] = Increments["OffsetY"] = 2;
+                foreach (string name in new[] { "Width", "Height", "OffsetX", "OffsetY" })
+                    Increments[name] = 2;
                 Values["PayloadSize"] = 0L; // computed when read
                 Values["Sharpness"] = 0L;
                 Values["BlackLevel"] = 0L;
