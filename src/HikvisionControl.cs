@@ -1431,7 +1431,7 @@ namespace AoIVideo.HikvisionMv
                     IntPtr bmpData = bitmapData.Scan0;
                     int width = imageWidth * 3;
                     if (rgbImageBuffer == null || rgbImageBuffer.Length != imageBuffer.Length) rgbImageBuffer = new byte[imageBuffer.Length];
-                    for (int i = 0; i + 2 < imageBuffer.Length; i += 3)
+                    for (int i = 0; i < imageBuffer.Length; i += 3)
                     {
                         rgbImageBuffer[i] = imageBuffer[i + 2];
                         rgbImageBuffer[i + 1] = imageBuffer[i + 1];

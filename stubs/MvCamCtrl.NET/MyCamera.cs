@@ -127,7 +127,6 @@ namespace MvCamCtrl.NET
         private sealed class Device
         {
             public readonly string Serial;
-            public readonly uint Layer;
             public readonly IntPtr Info;
             public int SensorWidth;
             public int SensorHeight;
@@ -140,7 +139,6 @@ namespace MvCamCtrl.NET
             public Device(string serial, uint layer)
             {
                 Serial = serial;
-                Layer = layer;
                 MV_CC_DEVICE_INFO info = new MV_CC_DEVICE_INFO();
                 info.nTLayerType = layer;
                 info.SpecialInfo.stGigEInfo = new byte[64];
