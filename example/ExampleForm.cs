@@ -62,6 +62,7 @@ namespace HikvisionExample
         private static void Main()
         {
             Application.EnableVisualStyles();
+            Application.ThreadException += (sender, e) => MessageBox.Show(e.Exception.Message, "Hikvision example");
             Application.Run(new ExampleForm());
         }
     }
