@@ -792,7 +792,7 @@ namespace AoIVideo.HikvisionMv
                                 imageSize = new System.Drawing.Size(imageWidth, imageHeight);
                             }
 
-                            Marshal.Copy(m_pRawBuffer, imageBuffer, 0, imageHeight * imageWidth * sizePixeformat);
+                            CopyFrame(m_pRawBuffer, temFrameOutInfo.enPixelType);
 
 
 
@@ -1345,6 +1345,33 @@ namespace AoIVideo.HikvisionMv
             }
         }
 
+        // Bayer 8 位图像按 2x2 单元转为 RGB, 其余格式原样复制
+        private void CopyFrame(IntPtr pData, MyCamera.MvGvspPixelType enPixelType)
+        {
+            int nRed = Array.IndexOf(new[] { MyCamera.MvGvspPixelType.PixelType_Gvsp_BayerRG8, MyCamera.MvGvspPixelType.PixelType_Gvsp_BayerGR8,
+                MyCamera.MvGvspPixelType.PixelType_Gvsp_BayerGB8, MyCamera.MvGvspPixelType.PixelType_Gvsp_BayerBG8 }, enPixelType);
+            if (nRed < 0)
+            {
+                Marshal.Copy(pData, imageBuffer, 0, imageHeight * imageWidth * sizePixeformat);
+                return;
+            }
+            byte[] raw = new byte[imageHeight * imageWidth];
+            Marshal.Copy(pData, raw, 0, raw.Length);
+            byte[] cell = new byte[4]; // 左上, 右上, 左下, 右下
+            for (int y = 0; y < imageHeight; y++)
+            {
+                for (int x = 0; x < imageWidth; x++)
+                {
+                    for (int i = 0; i < 4; i++)
+                        cell[i] = raw[Math.Min((y & ~1) + i / 2, imageHeight - 1) * imageWidth + Math.Min((x & ~1) + i % 2, imageWidth - 1)];
+                    int index = (y * imageWidth + x) * 3;
+                    imageBuffer[index] = cell[nRed];
+                    imageBuffer[index + 1] = (byte)((cell[nRed ^ 1] + cell[nRed ^ 2]) / 2);
+                    imageBuffer[index + 2] = cell[nRed ^ 3];
+                }
+            }
+        }
+
         private void RegisterImageCallBackEx_NET(IntPtr pData, ref MyCamera.MV_FRAME_OUT_INFO pFrameInfo, IntPtr pUser)
         {
             if (IsMonoData(pFrameInfo.enPixelType))
@@ -1368,8 +1395,7 @@ namespace AoIVideo.HikvisionMv
                 imageBuffer = new byte[imageHeight * imageWidth * sizePixeformat];
                 imageSize = new System.Drawing.Size(imageWidth, imageHeight);
             }
-            m_pRawBuffer = pData;
-            Marshal.Copy(pData, imageBuffer, 0, imageHeight * imageWidth * sizePixeformat);
+            CopyFrame(pData, pFrameInfo.enPixelType);
 
 
 
@@ -1781,7 +1807,7 @@ namespace AoIVideo.HikvisionMv
                         imageSize = new System.Drawing.Size(imageWidth, imageHeight);
                     }
 
-                    Marshal.Copy(m_pRawBuffer, imageBuffer, 0, imageHeight * imageWidth * sizePixeformat);
+                    CopyFrame(m_pRawBuffer, temFrameOutInfo.enPixelType);
 
                     if (!bInFuntionCallBack)
                         ThreadPool.QueueUserWorkItem(new WaitCallback(FuntionCallBack));

@@ -17,7 +17,7 @@ namespace AoIVideo.HikvisionMv.Tests
         }
 
         [Fact]
-        public void A_colour_camera_shows_the_scene_live_and_screenshots_its_first_byte_a_pixel()
+        public void A_colour_camera_shows_the_scene_live_in_RGB8_and_BayerRG8_and_screenshots_its_first_byte_a_pixel()
         {
             using (Host host = new Host("GigE:RGB-1", Host.Scene(158, 120, Colour)).Live("RGB-1"))
             {
@@ -33,6 +33,13 @@ namespace AoIVideo.HikvisionMv.Tests
                 host.Video.BWaintScreenshot = true;
                 host.Video.MemoryScreenshot();
                 Assert.Equal(Host.Datas(158, 120, (x, y) => Colour(x, y).B), host.Video.ScreenshotDatas);
+
+                dialog = Host.PropertyDialog(host.Video);
+                Host.Find<ComboBox>(dialog, "pixelFormat").SelectedItem = "PixelType_Gvsp_BayerRG8";
+                Host.Find<Button>(dialog, "apply").PerformClick();
+                dialog.Close();
+                Host.Wait(400);
+                Assert.Equal(Colour(35, 25), host.Screen().GetPixel(35, 25));
             }
         }
 

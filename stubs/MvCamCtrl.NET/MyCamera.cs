@@ -164,7 +164,7 @@ namespace MvCamCtrl.NET
                 Values["TriggerDelay"] = 0f;
                 foreach (string name in new[] { "GammaEnable", "AcquisitionFrameRateEnable", "SharpnessEnable", "ReverseX", "ReverseY", "BlackLevelEnable" })
                     Values[name] = false;
-                EnumChoices["PixelFormat"] = new[] { (uint)MvGvspPixelType.PixelType_Gvsp_Mono8, (uint)MvGvspPixelType.PixelType_Gvsp_RGB8_Packed };
+                EnumChoices["PixelFormat"] = new[] { (uint)MvGvspPixelType.PixelType_Gvsp_Mono8, (uint)MvGvspPixelType.PixelType_Gvsp_RGB8_Packed, (uint)MvGvspPixelType.PixelType_Gvsp_BayerRG8 };
                 EnumChoices["TriggerActivation"] = new uint[] { 0, 1 };
                 EnumChoices["ExposureAuto"] = EnumChoices["GainAuto"] = new uint[] { 0, 1 };
                 EnumChoices["TriggerMode"] = new[] { (uint)MV_CAM_TRIGGER_MODE.MV_TRIGGER_MODE_OFF, (uint)MV_CAM_TRIGGER_MODE.MV_TRIGGER_MODE_ON };
@@ -256,6 +256,10 @@ namespace MvCamCtrl.NET
                             frame[f] = Scene[s];
                             frame[f + 1] = Scene[s + 1];
                             frame[f + 2] = Scene[s + 2];
+                        }
+                        else if ((uint)Values["PixelFormat"] == (uint)MvGvspPixelType.PixelType_Gvsp_BayerRG8)
+                        {
+                            frame[f] = Scene[s + x % 2 + y % 2]; // R G / G B cells
                         }
                         else
                         {
