@@ -1345,6 +1345,8 @@ namespace AoIVideo.HikvisionMv
             }
         }
 
+        private byte[] rawBayerBuffer = null;
+
         // Bayer 8 位图像按 2x2 单元转为 RGB, 其余格式原样复制
         private void CopyFrame(IntPtr pData, MyCamera.MvGvspPixelType enPixelType)
         {
@@ -1355,7 +1357,8 @@ namespace AoIVideo.HikvisionMv
                 Marshal.Copy(pData, imageBuffer, 0, imageHeight * imageWidth * sizePixeformat);
                 return;
             }
-            byte[] raw = new byte[imageHeight * imageWidth];
+            if (rawBayerBuffer == null || rawBayerBuffer.Length != imageHeight * imageWidth) rawBayerBuffer = new byte[imageHeight * imageWidth];
+            byte[] raw = rawBayerBuffer;
             Marshal.Copy(pData, raw, 0, raw.Length);
             byte[] cell = new byte[4]; // 左上, 右上, 左下, 右下
             for (int y = 0; y < imageHeight; y++)
