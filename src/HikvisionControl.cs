@@ -149,16 +149,9 @@ namespace AoIVideo.HikvisionMv
                 for (int j = 0; j < width; j++)
                 {
 
-                    //red
-                    byte* p3 = temPointer + 2;
-                    byte* p2 = temPointer + 1;
-                    byte p1;
-                    *temPointer = p1 = (*sourecPointer);
-
-                    //green
-                    *(p2) = p1 = p1;
-                    //blue
-                    *(p3) = p1;
+                    *temPointer = *sourecPointer;
+                    temPointer[1] = *sourecPointer;
+                    temPointer[2] = *sourecPointer;
 
                     sourecPointer++;
                     temPointer += fpoint;
