@@ -534,12 +534,12 @@ namespace AoIVideo.HikvisionMv
                 IntPtr ptrTemp = new IntPtr();
                 switch (device.nTLayerType)
                 {
-                    case (int)MyCamera.MV_GIGE_DEVICE:
+                    case MyCamera.MV_GIGE_DEVICE:
                         ptrTemp = Marshal.UnsafeAddrOfPinnedArrayElement(device.SpecialInfo.stGigEInfo, 0);
                         MyCamera.MV_GIGE_DEVICE_INFO StructGigEInfo = (MyCamera.MV_GIGE_DEVICE_INFO)Marshal.PtrToStructure(ptrTemp, typeof(MyCamera.MV_GIGE_DEVICE_INFO));
                         CameraNameList.Add(StructGigEInfo.chSerialNumber);
                         break;
-                    case (int)MyCamera.MV_USB_DEVICE:
+                    case MyCamera.MV_USB_DEVICE:
                         ptrTemp = Marshal.UnsafeAddrOfPinnedArrayElement(device.SpecialInfo.stGigEInfo, 0);
                         MyCamera.MV_USB3_DEVICE_INFO StructUsbInfo = (MyCamera.MV_USB3_DEVICE_INFO)Marshal.PtrToStructure(ptrTemp, typeof(MyCamera.MV_USB3_DEVICE_INFO));
                         CameraNameList.Add(StructUsbInfo.chSerialNumber);
@@ -862,12 +862,12 @@ namespace AoIVideo.HikvisionMv
                 IntPtr ptrTemp = new IntPtr();
                 switch (device.nTLayerType)
                 {
-                    case (int)MyCamera.MV_GIGE_DEVICE:
+                    case MyCamera.MV_GIGE_DEVICE:
                         ptrTemp = Marshal.UnsafeAddrOfPinnedArrayElement(device.SpecialInfo.stGigEInfo, 0);
                         MyCamera.MV_GIGE_DEVICE_INFO StructGigEInfo = (MyCamera.MV_GIGE_DEVICE_INFO)Marshal.PtrToStructure(ptrTemp, typeof(MyCamera.MV_GIGE_DEVICE_INFO));
                         deviceName = StructGigEInfo.chSerialNumber;
                         break;
-                    case (int)MyCamera.MV_USB_DEVICE:
+                    case MyCamera.MV_USB_DEVICE:
                         ptrTemp = Marshal.UnsafeAddrOfPinnedArrayElement(device.SpecialInfo.stGigEInfo, 0);
                         MyCamera.MV_USB3_DEVICE_INFO StructUsbInfo = (MyCamera.MV_USB3_DEVICE_INFO)Marshal.PtrToStructure(ptrTemp, typeof(MyCamera.MV_USB3_DEVICE_INFO));
                         deviceName = StructUsbInfo.chSerialNumber;
@@ -927,12 +927,12 @@ namespace AoIVideo.HikvisionMv
             IntPtr ptrTemp = new IntPtr();
             switch (device.nTLayerType)
             {
-                case (int)MyCamera.MV_GIGE_DEVICE:
+                case MyCamera.MV_GIGE_DEVICE:
                     ptrTemp = Marshal.UnsafeAddrOfPinnedArrayElement(device.SpecialInfo.stGigEInfo, 0);
                     MyCamera.MV_GIGE_DEVICE_INFO StructGigEInfo = (MyCamera.MV_GIGE_DEVICE_INFO)Marshal.PtrToStructure(ptrTemp, typeof(MyCamera.MV_GIGE_DEVICE_INFO));
                     deviceName = StructGigEInfo.chSerialNumber;
                     break;
-                case (int)MyCamera.MV_USB_DEVICE:
+                case MyCamera.MV_USB_DEVICE:
                     ptrTemp = Marshal.UnsafeAddrOfPinnedArrayElement(device.SpecialInfo.stGigEInfo, 0);
                     MyCamera.MV_USB3_DEVICE_INFO StructUsbInfo = (MyCamera.MV_USB3_DEVICE_INFO)Marshal.PtrToStructure(ptrTemp, typeof(MyCamera.MV_USB3_DEVICE_INFO));
                     deviceName = StructUsbInfo.chSerialNumber;
@@ -987,7 +987,7 @@ namespace AoIVideo.HikvisionMv
                 IntPtr ptrTemp = new IntPtr();
                 switch (device.nTLayerType)
                 {
-                    case (int)MyCamera.MV_GIGE_DEVICE:
+                    case MyCamera.MV_GIGE_DEVICE:
                         ptrTemp = Marshal.UnsafeAddrOfPinnedArrayElement(device.SpecialInfo.stGigEInfo, 0);
                         MyCamera.MV_GIGE_DEVICE_INFO StructGigEInfo = (MyCamera.MV_GIGE_DEVICE_INFO)Marshal.PtrToStructure(ptrTemp, typeof(MyCamera.MV_GIGE_DEVICE_INFO));
                         if (name.CompareTo(StructGigEInfo.chSerialNumber) == 0)
@@ -995,7 +995,7 @@ namespace AoIVideo.HikvisionMv
                             connectSucceeded = true;
                         }
                         break;
-                    case (int)MyCamera.MV_USB_DEVICE:
+                    case MyCamera.MV_USB_DEVICE:
                         ptrTemp = Marshal.UnsafeAddrOfPinnedArrayElement(device.SpecialInfo.stGigEInfo, 0);
                         MyCamera.MV_USB3_DEVICE_INFO StructUsbInfo = (MyCamera.MV_USB3_DEVICE_INFO)Marshal.PtrToStructure(ptrTemp, typeof(MyCamera.MV_USB3_DEVICE_INFO));
                         if (name.CompareTo(StructUsbInfo.chSerialNumber) == 0)
@@ -1120,7 +1120,7 @@ namespace AoIVideo.HikvisionMv
             //锐化
             nRet = m_pMyCamera.MV_CC_SetBoolValue_NET("SharpnessEnable", temHikvisionPorject.SharpnessEnable);
             if (temHikvisionPorject.SharpnessEnable)
-                nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Sharpness", (long)temHikvisionPorject.Sharpness);
+                nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Sharpness", temHikvisionPorject.Sharpness);
 
             //图像尺寸
             Rectangle imageSize = new Rectangle();
@@ -1150,24 +1150,24 @@ namespace AoIVideo.HikvisionMv
 
                 if (imageSize.X > temRect.X)
                 {
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetX", (long)temRect.X);
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Width", (long)temRect.Width);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetX", temRect.X);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Width", temRect.Width);
                 }
                 else
                 {
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Width", (long)temRect.Width);
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetX", (long)temRect.X);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Width", temRect.Width);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetX", temRect.X);
                 }
 
                 if (imageSize.Y > temRect.Y)
                 {
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetY", (long)temRect.Y);
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Height", (long)temRect.Height);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetY", temRect.Y);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Height", temRect.Height);
                 }
                 else
                 {
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Height", (long)temRect.Height);
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetY", (long)temRect.Y);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Height", temRect.Height);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetY", temRect.Y);
                 }
 
             }
@@ -1181,7 +1181,7 @@ namespace AoIVideo.HikvisionMv
             //黑电平
             nRet = m_pMyCamera.MV_CC_SetBoolValue_NET("BlackLevelEnable", temHikvisionPorject.BlackLevelEnable);
             if (temHikvisionPorject.BlackLevelEnable)
-                nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("BlackLevel", (long)temHikvisionPorject.BlackLevel);
+                nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("BlackLevel", temHikvisionPorject.BlackLevel);
 
             //像素格式
             MyCamera.MvGvspPixelType enValue = (MyCamera.MvGvspPixelType)Enum.Parse(typeof(MyCamera.MvGvspPixelType), temHikvisionPorject.pixelFormat);
@@ -1191,7 +1191,7 @@ namespace AoIVideo.HikvisionMv
             nRet = m_pMyCamera.MV_CC_SetEnumValue_NET("TriggerActivation", Convert.ToUInt32(temHikvisionPorject.triggerEgde));
 
             //触发延时 
-            nRet = m_pMyCamera.MV_CC_SetFloatValue_NET("TriggerDelay", (float)temHikvisionPorject.triggerDelay);
+            nRet = m_pMyCamera.MV_CC_SetFloatValue_NET("TriggerDelay", temHikvisionPorject.triggerDelay);
 
             //设置数据包大小
             nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("GevSCPSPacketSize", temHikvisionPorject.PacketSize);
@@ -1699,29 +1699,29 @@ namespace AoIVideo.HikvisionMv
 
                 if (oRect.X > nRect.X)
                 {
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetX", (long)nRect.X);
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Width", (long)nRect.Width);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetX", nRect.X);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Width", nRect.Width);
                 }
                 else
                 {
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Width", (long)nRect.Width);
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetX", (long)nRect.X);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Width", nRect.Width);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetX", nRect.X);
                 }
 
                 if (oRect.Y > nRect.Y)
                 {
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetY", (long)nRect.Y);
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Height", (long)nRect.Height);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetY", nRect.Y);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Height", nRect.Height);
                 }
                 else
                 {
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Height", (long)nRect.Height);
-                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetY", (long)nRect.Y);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("Height", nRect.Height);
+                    nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("OffsetY", nRect.Y);
 
                 }
 
                 //设置数据包大小
-                nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("GevSCPSPacketSize", (long)hikvisionPorject.PacketSize);
+                nRet = m_pMyCamera.MV_CC_SetIntValueEx_NET("GevSCPSPacketSize", hikvisionPorject.PacketSize);
 
                 //设置像素格式
                 MyCamera.MvGvspPixelType enValue = (MyCamera.MvGvspPixelType)Enum.Parse(typeof(MyCamera.MvGvspPixelType), hikvisionPorject.pixelFormat);
