@@ -1208,83 +1208,82 @@ namespace AoIVideo.HikvisionMv
         private void GetProject()
         {
             //相机参数
-            bool bcc = false;
+            bool bValue = false;
             int nRet = 0;
-            MyCamera.MVCC_FLOATVALUE stParam = new MyCamera.MVCC_FLOATVALUE();
-            MyCamera.MVCC_INTVALUE stParam2 = new MyCamera.MVCC_INTVALUE();
-            MyCamera.MVCC_STRINGVALUE stParam3 = new MyCamera.MVCC_STRINGVALUE();
+            MyCamera.MVCC_FLOATVALUE stFloatValue = new MyCamera.MVCC_FLOATVALUE();
+            MyCamera.MVCC_INTVALUE stIntValue = new MyCamera.MVCC_INTVALUE();
 
             //曝光
             nRet = m_pMyCamera.MV_CC_SetEnumValue_NET("ExposureAuto", (uint)MyCamera.MV_CAM_EXPOSURE_AUTO_MODE.MV_EXPOSURE_AUTO_MODE_OFF);
 
-            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("ExposureTime", ref stParam);
-            temHikvisionPorject.exposureTime = stParam.fCurValue;
+            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("ExposureTime", ref stFloatValue);
+            temHikvisionPorject.exposureTime = stFloatValue.fCurValue;
             //增益
             nRet = m_pMyCamera.MV_CC_SetEnumValue_NET("GainAuto", (uint)MyCamera.MV_CAM_GAIN_MODE.MV_GAIN_MODE_OFF);
 
-            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("Gain", ref stParam);
-            temHikvisionPorject.gain = stParam.fCurValue;
+            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("Gain", ref stFloatValue);
+            temHikvisionPorject.gain = stFloatValue.fCurValue;
             //伽马
-            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("GammaEnable", ref bcc);
-            temHikvisionPorject.bGamma = bcc;
+            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("GammaEnable", ref bValue);
+            temHikvisionPorject.bGamma = bValue;
 
-            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("Gamma", ref stParam);
-            temHikvisionPorject.gamma = stParam.fCurValue;
+            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("Gamma", ref stFloatValue);
+            temHikvisionPorject.gamma = stFloatValue.fCurValue;
             //帧率
-            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("AcquisitionFrameRateEnable", ref bcc);
-            temHikvisionPorject.EnableFrame = bcc;
+            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("AcquisitionFrameRateEnable", ref bValue);
+            temHikvisionPorject.EnableFrame = bValue;
 
-            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("AcquisitionFrameRate", ref stParam);
-            temHikvisionPorject.FrameRate = stParam.fCurValue;
+            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("AcquisitionFrameRate", ref stFloatValue);
+            temHikvisionPorject.FrameRate = stFloatValue.fCurValue;
 
             //锐化
-            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("SharpnessEnable", ref bcc);
-            temHikvisionPorject.SharpnessEnable = bcc;
+            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("SharpnessEnable", ref bValue);
+            temHikvisionPorject.SharpnessEnable = bValue;
 
-            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("Sharpness", ref stParam2);
-            temHikvisionPorject.Sharpness = (int)stParam2.nCurValue;
+            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("Sharpness", ref stIntValue);
+            temHikvisionPorject.Sharpness = (int)stIntValue.nCurValue;
             //图像尺寸
             Rectangle imageSize = new Rectangle();
-            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("OffsetX", ref stParam2);
-            imageSize.X = Convert.ToInt32(stParam2.nCurValue);
-            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("OffsetY", ref stParam2);
-            imageSize.Y = Convert.ToInt32(stParam2.nCurValue);
-            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("Width", ref stParam2);
-            imageSize.Width = Convert.ToInt32(stParam2.nCurValue);
-            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("Height", ref stParam2);
-            imageSize.Height = Convert.ToInt32(stParam2.nCurValue);
+            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("OffsetX", ref stIntValue);
+            imageSize.X = Convert.ToInt32(stIntValue.nCurValue);
+            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("OffsetY", ref stIntValue);
+            imageSize.Y = Convert.ToInt32(stIntValue.nCurValue);
+            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("Width", ref stIntValue);
+            imageSize.Width = Convert.ToInt32(stIntValue.nCurValue);
+            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("Height", ref stIntValue);
+            imageSize.Height = Convert.ToInt32(stIntValue.nCurValue);
             temHikvisionPorject.imageSize = imageSize;
 
             //反转
 
-            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("ReverseX", ref bcc);
-            temHikvisionPorject.ReverseX = bcc;
+            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("ReverseX", ref bValue);
+            temHikvisionPorject.ReverseX = bValue;
 
-            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("ReverseY", ref bcc);
-            temHikvisionPorject.ReverseY = bcc;
+            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("ReverseY", ref bValue);
+            temHikvisionPorject.ReverseY = bValue;
 
 
             //黑电平
-            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("BlackLevelEnable", ref bcc);
-            temHikvisionPorject.BlackLevelEnable = bcc;
+            nRet = m_pMyCamera.MV_CC_GetBoolValue_NET("BlackLevelEnable", ref bValue);
+            temHikvisionPorject.BlackLevelEnable = bValue;
 
-            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("BlackLevel", ref stParam2);
-            temHikvisionPorject.BlackLevel = (int)stParam2.nCurValue;
+            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("BlackLevel", ref stIntValue);
+            temHikvisionPorject.BlackLevel = (int)stIntValue.nCurValue;
 
             //像素格式
-            MyCamera.MVCC_ENUMVALUE stParamVALUE = new MyCamera.MVCC_ENUMVALUE();
+            MyCamera.MVCC_ENUMVALUE stEnumValue = new MyCamera.MVCC_ENUMVALUE();
 
-            nRet = m_pMyCamera.MV_CC_GetEnumValue_NET("PixelFormat", ref stParamVALUE);
-            temHikvisionPorject.pixelFormat = Enum.GetName(typeof(MyCamera.MvGvspPixelType), stParamVALUE.nCurValue);
+            nRet = m_pMyCamera.MV_CC_GetEnumValue_NET("PixelFormat", ref stEnumValue);
+            temHikvisionPorject.pixelFormat = Enum.GetName(typeof(MyCamera.MvGvspPixelType), stEnumValue.nCurValue);
             //触发边沿
-            nRet = m_pMyCamera.MV_CC_GetEnumValue_NET("TriggerActivation", ref stParamVALUE);
-            temHikvisionPorject.triggerEgde = stParamVALUE.nCurValue.ToString();
+            nRet = m_pMyCamera.MV_CC_GetEnumValue_NET("TriggerActivation", ref stEnumValue);
+            temHikvisionPorject.triggerEgde = stEnumValue.nCurValue.ToString();
             //触发延时 
-            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("TriggerDelay",ref stParam);
-            temHikvisionPorject.triggerDelay =(int) stParam.fCurValue;
+            nRet = m_pMyCamera.MV_CC_GetFloatValue_NET("TriggerDelay", ref stFloatValue);
+            temHikvisionPorject.triggerDelay = (int)stFloatValue.fCurValue;
             //设置数据包大小
-            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("GevSCPSPacketSize", ref stParam2);
-            temHikvisionPorject.PacketSize = (ushort)stParam2.nCurValue;
+            nRet = m_pMyCamera.MV_CC_GetIntValue_NET("GevSCPSPacketSize", ref stIntValue);
+            temHikvisionPorject.PacketSize = (ushort)stIntValue.nCurValue;
             SetAoiOffset();
         }
 

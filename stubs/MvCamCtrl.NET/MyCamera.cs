@@ -117,10 +117,6 @@ namespace MvCamCtrl.NET
             public uint[] nSupportValue;
         }
 
-        public struct MVCC_STRINGVALUE
-        {
-        }
-
         public delegate void cbOutputdelegate(IntPtr pData, ref MV_FRAME_OUT_INFO pFrameInfo, IntPtr pUser);
 
         /// <summary> one simulated camera: its sensor sees the scene, its features are a table </summary>
