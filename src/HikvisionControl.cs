@@ -60,10 +60,10 @@ namespace AoIVideo.HikvisionMv
 
         private void ChangeShowImageTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            lock (bInShowSecond)
+            lock (lockShowSecond)
             {
                 byte[,] showDatas;
-                GetShowDatas(sourceDatas, stratXValue, stratYValue, zoomValue, disWidth, disHeight, out showDatas, out cutOffsetDx, out cutOffsetDy, out showZooe1);
+                GetShowDatas(sourceDatas, stratXValue, stratYValue, zoomValue, disWidth, disHeight, out showDatas, out cutOffsetDx, out cutOffsetDy, out showSecondZoom);
                 showSecondImage = DatasToShowImage(showDatas);
                 bShowSecondImage = true;
             }
@@ -88,7 +88,7 @@ namespace AoIVideo.HikvisionMv
         }
 
         private System.Timers.Timer changeShowImageTimer = null;
-        private object bInShowSecond = new object();
+        private object lockShowSecond = new object();
         private byte[,] sourceDatas = null;
         private int disWidth = 0;
         private int disHeight = 0;
@@ -112,7 +112,7 @@ namespace AoIVideo.HikvisionMv
         private string deviceName = "";
         private bool bShowSecondImage = false;
         private Bitmap showSecondImage = null;
-        private float showZooe1 = 1.0f;
+        private float showSecondZoom = 1.0f;
         private int cutOffsetDx = 0;
         private int cutOffsetDy = 0;
         private bool bInCustomOverlay = false;
@@ -362,8 +362,8 @@ namespace AoIVideo.HikvisionMv
 
                         if (bShowSecondImage)
                         {
-                            buffereGh.Graphics.ScaleTransform(zoomValue / showZooe1, zoomValue / showZooe1);
-                            buffereGh.Graphics.TranslateTransform(cutOffsetDx * showZooe1, cutOffsetDy * showZooe1);
+                            buffereGh.Graphics.ScaleTransform(zoomValue / showSecondZoom, zoomValue / showSecondZoom);
+                            buffereGh.Graphics.TranslateTransform(cutOffsetDx * showSecondZoom, cutOffsetDy * showSecondZoom);
                         }
                         else
                         {
@@ -410,8 +410,8 @@ namespace AoIVideo.HikvisionMv
 
                         if (bShowSecondImage)
                         {
-                            buffereGh.Graphics.TranslateTransform(-cutOffsetDx * showZooe1, -cutOffsetDy * showZooe1);
-                            buffereGh.Graphics.ScaleTransform(showZooe1 / zoomValue, showZooe1 / zoomValue);
+                            buffereGh.Graphics.TranslateTransform(-cutOffsetDx * showSecondZoom, -cutOffsetDy * showSecondZoom);
+                            buffereGh.Graphics.ScaleTransform(showSecondZoom / zoomValue, showSecondZoom / zoomValue);
                             buffereGh.Graphics.ScaleTransform(zoomValue, zoomValue);
                         }
 
@@ -1527,7 +1527,7 @@ namespace AoIVideo.HikvisionMv
 
             if (bShowSecondImage && triggerMode == TriggerMode.FreeMode)
             {
-                lock (bInShowSecond)
+                lock (lockShowSecond)
                 {
                     CustomOverlayUpdate(showSecondImage);
                 }
