@@ -354,85 +354,77 @@ namespace AoIVideo.HikvisionMv
             {
                 try
                 {
-                    try
+                    buffereGh.Graphics.Clear(Color.Transparent);
+                    buffereGh.Graphics.ResetTransform();
+                    buffereGh.Graphics.TranslateTransform(stratXValue, stratYValue);
+
+                    if (bShowSecondImage)
                     {
-                        buffereGh.Graphics.Clear(Color.Transparent);
-                        buffereGh.Graphics.ResetTransform();
-                        buffereGh.Graphics.TranslateTransform(stratXValue, stratYValue);
-
-                        if (bShowSecondImage)
-                        {
-                            buffereGh.Graphics.ScaleTransform(zoomValue / showSecondZoom, zoomValue / showSecondZoom);
-                            buffereGh.Graphics.TranslateTransform(cutOffsetDx * showSecondZoom, cutOffsetDy * showSecondZoom);
-                        }
-                        else
-                        {
-                            buffereGh.Graphics.ScaleTransform(zoomValue, zoomValue);
-                        }
-
-                        if (drawBitmap != null)
-                        {
-                            switch (showMode)
-                            {
-                                case VideoMode.NormalMode:
-                                    buffereGh.Graphics.DrawImage(drawBitmap, 0, 0);
-                                    break;
-                                case VideoMode.ZoomMode:
-                                    buffereGh.Graphics.DrawImage(drawBitmap, disControl.DisplayRectangle, new Rectangle(0, 0, drawBitmap.Width, drawBitmap.Height), GraphicsUnit.Pixel);
-                                    break;
-                            }
-                        }
-
-
-                        if (bShowAoi)
-                        {
-                            switch (showMode)
-                            {
-                                case VideoMode.NormalMode:
-                                    buffereGh.Graphics.DrawRectangle(Pens.Blue, new Rectangle(rectAoi.X - temHikvisionPorject.OffsetX, rectAoi.Y - temHikvisionPorject.OffsetY, rectAoi.Width, rectAoi.Height));
-
-                                    break;
-                                case VideoMode.ZoomMode:
-                                    float zoomv = disWidth * 1.0f / (temHikvisionPorject.Width);
-
-                                    RectangleF temRectShow = new RectangleF(rectAoi.X, rectAoi.Y, rectAoi.Width, rectAoi.Height);
-                                    temRectShow.X *= zoomv;
-                                    temRectShow.Y *= zoomv;
-                                    temRectShow.Width *= zoomv;
-                                    temRectShow.Height *= zoomv;
-
-                                    buffereGh.Graphics.DrawRectangle(Pens.Blue, temRectShow.X, temRectShow.Y, temRectShow.Width, temRectShow.Height);
-                                    break;
-
-                            }
-
-                        }
-
-                        if (bShowSecondImage)
-                        {
-                            buffereGh.Graphics.TranslateTransform(-cutOffsetDx * showSecondZoom, -cutOffsetDy * showSecondZoom);
-                            buffereGh.Graphics.ScaleTransform(showSecondZoom / zoomValue, showSecondZoom / zoomValue);
-                            buffereGh.Graphics.ScaleTransform(zoomValue, zoomValue);
-                        }
-
-                        if (bOverlyDraw && OverlayUpdate != null && buffereGh != null)
-                        {
-                            OverlayUpdate(null, buffereGh.Graphics);
-                        }
-
-                        if (buffereGh != null)
-                        {
-                            buffereGh.Render();
-                            GC.Collect();
-                        }
+                        buffereGh.Graphics.ScaleTransform(zoomValue / showSecondZoom, zoomValue / showSecondZoom);
+                        buffereGh.Graphics.TranslateTransform(cutOffsetDx * showSecondZoom, cutOffsetDy * showSecondZoom);
                     }
-                    catch (Exception)
+                    else
                     {
+                        buffereGh.Graphics.ScaleTransform(zoomValue, zoomValue);
+                    }
+
+                    if (drawBitmap != null)
+                    {
+                        switch (showMode)
+                        {
+                            case VideoMode.NormalMode:
+                                buffereGh.Graphics.DrawImage(drawBitmap, 0, 0);
+                                break;
+                            case VideoMode.ZoomMode:
+                                buffereGh.Graphics.DrawImage(drawBitmap, disControl.DisplayRectangle, new Rectangle(0, 0, drawBitmap.Width, drawBitmap.Height), GraphicsUnit.Pixel);
+                                break;
+                        }
                     }
 
 
+                    if (bShowAoi)
+                    {
+                        switch (showMode)
+                        {
+                            case VideoMode.NormalMode:
+                                buffereGh.Graphics.DrawRectangle(Pens.Blue, new Rectangle(rectAoi.X - temHikvisionPorject.OffsetX, rectAoi.Y - temHikvisionPorject.OffsetY, rectAoi.Width, rectAoi.Height));
+
+                                break;
+                            case VideoMode.ZoomMode:
+                                float zoomv = disWidth * 1.0f / (temHikvisionPorject.Width);
+
+                                RectangleF temRectShow = new RectangleF(rectAoi.X, rectAoi.Y, rectAoi.Width, rectAoi.Height);
+                                temRectShow.X *= zoomv;
+                                temRectShow.Y *= zoomv;
+                                temRectShow.Width *= zoomv;
+                                temRectShow.Height *= zoomv;
+
+                                buffereGh.Graphics.DrawRectangle(Pens.Blue, temRectShow.X, temRectShow.Y, temRectShow.Width, temRectShow.Height);
+                                break;
+
+                        }
+
+                    }
+
+                    if (bShowSecondImage)
+                    {
+                        buffereGh.Graphics.TranslateTransform(-cutOffsetDx * showSecondZoom, -cutOffsetDy * showSecondZoom);
+                        buffereGh.Graphics.ScaleTransform(showSecondZoom / zoomValue, showSecondZoom / zoomValue);
+                        buffereGh.Graphics.ScaleTransform(zoomValue, zoomValue);
+                    }
+
+                    if (bOverlyDraw && OverlayUpdate != null && buffereGh != null)
+                    {
+                        OverlayUpdate(null, buffereGh.Graphics);
+                    }
+
+                    if (buffereGh != null)
+                    {
+                        buffereGh.Render();
+                        GC.Collect();
+                    }
                 }
-                finally
+                catch (Exception)
                 {
                 }
             }
