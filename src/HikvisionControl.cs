@@ -1565,7 +1565,7 @@ namespace AoIVideo.HikvisionMv
                 for (int j = 0; j < rectAcea.Width; j++)
                 {
 
-                    if (!(*sourecPointer < tempGray)) avgGray++;
+                    if (*sourecPointer >= tempGray) avgGray++;
                     sourecPointer += fpoint;
                 }
                 sourecPointer += SourOffset;
@@ -2001,7 +2001,7 @@ namespace AoIVideo.HikvisionMv
         /// </summary>
         private unsafe Bitmap DatasToShowImage(byte[,] datas)
         {
-            Bitmap temBitmap = null; ;
+            Bitmap temBitmap = null;
             if (datas != null)
             {
                 int width = datas.GetLength(1);
